@@ -624,7 +624,7 @@ namespace SulfurBizarre
             if (armVisible && pose != null && RefPose.Ready)
             {
                 animT += dt;
-                var clip = altNow ? RefPose.Clip.Block : RefPose.Clip.Idle;
+                var clip = altNow ? RefPose.Clip.Aim : RefPose.Clip.Idle;
                 pose.PlayRef(clip, animT % Mathf.Max(0.01f, RefPose.Length(clip)));
                 Transform cref = viewCam != null ? viewCam.transform : cam != null ? cam.transform : null;
 

@@ -71,7 +71,7 @@ namespace SulfurBizarre
         }
 
         public static FxSprite Spawn(string sheet, Vector3 pos, float size, float fps,
-                                     float life, Color color, Transform parent = null,
+                                     float life, Color? color = null, Transform parent = null,
                                      Renderer layerFrom = null, bool loop = true)
         {
             var go = new GameObject("SBR_Fx_" + sheet);
@@ -79,7 +79,7 @@ namespace SulfurBizarre
             go.transform.position = pos;
             var sr = go.AddComponent<SpriteRenderer>();
             if (Material != null) sr.sharedMaterial = Material;
-            sr.color = color;
+            sr.color = color ?? Color.white;
             sr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             sr.receiveShadows = false;
             // Copying layer and rendering layer mask lets the card be drawn by whatever draws that
@@ -95,7 +95,7 @@ namespace SulfurBizarre
         }
 
         /// <summary>The bloom at a point: plays through once, with sparks thrown off.</summary>
-        public static void BurstAt(Vector3 pos, float size, bool gold, Renderer layerFrom = null)
+        public static void BurstAt(Vector3 pos, float size, bool gold = false, Renderer layerFrom = null)
         {
             // 18 fps over a third of a second shows 6 frames; gold throws 6 sparks, pale 3.
             var s = Spawn(Burst, pos, size, 18f, 1f / 3f,
@@ -125,7 +125,7 @@ namespace SulfurBizarre
         }
 
         /// <summary>Single stars thrown from a point and left to fade.</summary>
-        public static void Sparks(Vector3 pos, int count, float speed, Renderer layerFrom = null)
+        public static void Sparks(Vector3 pos, int count = 3, float speed = 3f, Renderer layerFrom = null)
         {
             for (int i = 0; i < count; i++)
             {

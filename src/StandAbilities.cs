@@ -344,12 +344,14 @@ namespace SulfurBizarre
         private static IEnumerator LoveTrainRoutine()
         {
             Pillars(true);
+            ShowGlow(true);
             while (LoveTrain)
             {
                 TurnPillars();
                 yield return null;
             }
             Pillars(false);
+            ShowGlow(false);
         }
 
         /// <summary>
