@@ -80,7 +80,7 @@ namespace SulfurBizarre
             // The next id is Count + 1, so at 1999 entries the next one is exactly FirstId (2000).
             if (list.Count >= FirstId - 1)
             {
-                if (list.Count > FirstId - 1)
+                if (list.Count > FirstId - 1 && added.Count == 0)
                     Plugin.Log.LogError($"Items: the game now has {list.Count} items, past our fixed ids ({FirstId}+) - raise Items.FirstId");
                 return;
             }

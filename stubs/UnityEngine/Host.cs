@@ -5,7 +5,7 @@ namespace UnityEngine
 {
     public static partial class Host
     {
-        // One frame: time, physics, Start, Update, coroutines, LateUpdate, end-of-frame destroys, input latch.
+        // One frame: time, Start, Update, coroutines, LateUpdate, end-of-frame destroys, input latch.
         public static void Frame(float deltaTime)
         {
             Time.frameCount++;
@@ -14,7 +14,6 @@ namespace UnityEngine
             Time.realtimeSinceStartup += deltaTime;
             Time.deltaTime = deltaTime * Time.timeScale;
             Time.time += Time.deltaTime;
-            Physics.Simulate(Time.deltaTime);
 
             MonoBehaviour[] all = MonoBehaviour.s_All.ToArray();
             foreach (MonoBehaviour mb in all)

@@ -5,8 +5,6 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
-
     public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
@@ -91,18 +89,6 @@ namespace UnityEngine
             foreach (var c in Live(layerMask, queryTriggerInteraction))
                 if (c.Overlaps(position, radius)) found.Add(c);
             return found.ToArray();
-        }
-
-        // Moves every awake non-kinematic body by its velocity (no gravity, no contacts).
-        // The host calls it once a frame.
-        public static void Simulate(float step)
-        {
-            foreach (var rb in Object.FindObjectsOfType<Rigidbody>())
-            {
-                if (rb.isKinematic || !rb.gameObject.activeInHierarchy) continue;
-                rb.transform.position += rb.linearVelocity * step;
-                rb.linearVelocity *= Mathf.Max(0f, 1f - rb.linearDamping * step);
-            }
         }
 
         // Enabled colliders on active objects whose layer is in the mask.

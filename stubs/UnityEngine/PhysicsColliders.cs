@@ -150,22 +150,6 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public float mass { get; set; } = 1f;
-        public float linearDamping { get; set; }
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
-
-        // Kinematic bodies take no forces. A plain Force acts over one fixed step (0.02 s).
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
-        {
-            if (isKinematic) return;
-            float m = Math.Max(mass, 1e-6f);
-            switch (mode)
-            {
-                case ForceMode.Force: linearVelocity += force / m * 0.02f; break;
-                case ForceMode.Acceleration: linearVelocity += force * 0.02f; break;
-                case ForceMode.Impulse: linearVelocity += force / m; break;
-                default: linearVelocity += force; break;
-            }
-        }
     }
 }
