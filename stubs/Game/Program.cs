@@ -19,7 +19,7 @@ namespace GameStandIn.Start
     public static class Program
     {
         const float Step = 1f / 60f;
-        static Level level;
+        internal static Level level;
         static readonly StateReport report = new StateReport();
 
         public static void Main()
@@ -58,14 +58,20 @@ namespace GameStandIn.Start
                 {
                     break;
                 }
-                try
-                {
-                    Run(line.Split(' ', 2)[0], line.Contains(' ') ? line.Substring(line.IndexOf(' ') + 1).Trim() : "");
-                }
-                catch (FormatException)
-                {
-                    Console.WriteLine("Bad number in: " + line);
-                }
+                Command(line);
+            }
+        }
+
+        // One typed command, as the player gives it.
+        internal static void Command(string line)
+        {
+            try
+            {
+                Run(line.Split(' ', 2)[0], line.Contains(' ') ? line.Substring(line.IndexOf(' ') + 1).Trim() : "");
+            }
+            catch (FormatException)
+            {
+                Console.WriteLine("Bad number in: " + line);
             }
         }
 
