@@ -63,7 +63,6 @@ namespace SulfurBizarre
             Erasing = true;
             // Zero makes the first Tick find every enemy already there at once.
             scan = 0f;
-            Fx.Sound("time_erase", 0.8f);
             Plugin.Log.LogInfo("Time Erasure");
         }
 

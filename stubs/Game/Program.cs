@@ -134,12 +134,18 @@ namespace GameStandIn.Start
             Tap(Keyboard.current[key].Set);
         }
 
-        // Held for N seconds, or pressed once without a number.
+        // Held for N seconds, pressed once without a number, or held down / let go until the next
+        // command (block, then attack while blocking).
         static void Hold(InputAction action, string[] a)
         {
             if (a.Length == 0)
             {
                 Tap(action.Set);
+                return;
+            }
+            if (a[0] == "down" || a[0] == "up")
+            {
+                action.Set(a[0] == "down");
                 return;
             }
             action.Set(true);
@@ -257,6 +263,7 @@ namespace GameStandIn.Start
                 "frame N         one frame of N seconds",
                 "press KEY       a key down for one frame, then up (F8, Escape, W...)",
                 "fire N | alt N  hold fire / alt-fire for N seconds; without N press once",
+                "fire down|up, alt down|up   held until up (alt down, then fire: attack while blocking)",
                 "inspect         press inspect once",
                 "equip NAME      hold a backpack item (its shown name or asset name)",
                 "look YAW PITCH  turn the view by degrees",
