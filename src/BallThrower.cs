@@ -64,7 +64,7 @@ namespace SulfurBizarre
 
         private readonly List<Flight> flights = new List<Flight>();
         private readonly List<Pending> pending = new List<Pending>();
-        private readonly Hand[] hands = { new Hand(), new Hand() }; // 0 left, 1 right
+        private readonly Hand[] hands = { new Hand(), new Hand() }; // 0 right, 1 left
         private readonly List<SkinnedMeshRenderer> armMeshes = new List<SkinnedMeshRenderer>();
 
         /// <summary>The arm poses; while swinging, the attack clip bursts over them.</summary>
@@ -734,7 +734,7 @@ namespace SulfurBizarre
                     hand.golden = Fx.Spawn("fx_golden", pos, 0.2f, 14f, 0, new Color(1f, 1f, 1f, 0.7f), null, hand.renderer);
                     hand.golden.loopFrom = 6;
                     hand.golden.follow = st;
-                    if (hand == hands[0]) hand.golden.GetComponent<SpriteRenderer>().flipX = true;
+                    if (hand == hands[1]) hand.golden.GetComponent<SpriteRenderer>().flipX = true;
                 }
             }
             float scale = block ? 0.12f : Mathf.Lerp(0.06f, 0.1f, k);
