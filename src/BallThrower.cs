@@ -459,6 +459,9 @@ namespace SulfurBizarre
                     // A plain ball turns back on striking its target unless ThrowPierces is set; a
                     // charged ball always flies on.
                     f.returning = !f.charged && !Plugin.ThrowPierces.Value;
+                    // Turning on its target, the ball keeps this leg's hits, so the target it is
+                    // still touching is not struck a second time.
+                    if (f.returning) f.returnPass = true;
                 }
             }
             // Both calls read the overlap buffer with this call's count, so nothing may query into
