@@ -17,8 +17,6 @@ namespace UnityEngine
         public int layer;
         public string tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -28,13 +26,7 @@ namespace UnityEngine
             s_All.Add(this);
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components) AddComponent(type);
-        }
-
         public Transform transform => (Transform)m_Components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => m_ActiveSelf;
 
         public bool activeInHierarchy
@@ -101,14 +93,6 @@ namespace UnityEngine
             var list = new List<T>();
             foreach (Component c in m_Components)
                 if (c is T t && !c.m_Destroyed) list.Add(t);
-            return list.ToArray();
-        }
-
-        public Component[] GetComponents(Type type)
-        {
-            var list = new List<Component>();
-            foreach (Component c in m_Components)
-                if (type.IsInstanceOfType(c) && !c.m_Destroyed) list.Add(c);
             return list.ToArray();
         }
 
@@ -189,11 +173,8 @@ namespace UnityEngine
 
         public GameObject gameObject => m_GameObject;
         public Transform transform => m_GameObject?.transform;
-        public string tag { get { return m_GameObject.tag; } set { m_GameObject.tag = value; } }
-        public bool CompareTag(string t) { return m_GameObject.tag == t; }
 
         public T GetComponent<T>() { return m_GameObject.GetComponent<T>(); }
-        public Component GetComponent(Type type) { return m_GameObject.GetComponent(type); }
         public bool TryGetComponent<T>(out T component) { return m_GameObject.TryGetComponent(out component); }
         public T[] GetComponents<T>() { return m_GameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>(bool includeInactive = false) { return m_GameObject.GetComponentInChildren<T>(includeInactive); }
@@ -264,13 +245,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null || m_Coroutines == null) return;
-            routine.Stop();
-            m_Coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             if (m_Coroutines == null) return;
@@ -296,8 +270,6 @@ namespace UnityEngine
             s_Cache[(type, message)] = m;
             return m;
         }
-
-        internal static bool Has(object target, string message) { return Find(target.GetType(), message) != null; }
 
         // Returns the method's result (a coroutine for an IEnumerator Start), null on failure.
         internal static object Call(object target, string message)

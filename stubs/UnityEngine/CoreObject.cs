@@ -7,20 +7,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
         HideAndDontSave = 61,
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed partial class SerializeField : Attribute
-    {
     }
 
     // Core fields marked with this are not copied by Instantiate (they are reset).
@@ -49,11 +36,7 @@ namespace UnityEngine
             }
         }
 
-        public int GetInstanceID() { return m_InstanceId; }
         internal void NewInstanceId() { m_InstanceId = ++s_NextId; }
-
-        // Alive = not destroyed (a C# null reference is handled by the operators).
-        internal bool IsAlive => !m_Destroyed;
 
         public static implicit operator bool(Object o) { return !ReferenceEquals(o, null) && !o.m_Destroyed; }
 
@@ -134,12 +117,6 @@ namespace UnityEngine
             }
             return result.ToArray();
         }
-
-        public static T FindObjectOfType<T>() where T : Object
-        {
-            T[] all = FindObjectsOfType<T>(false);
-            return all.Length > 0 ? all[0] : null;
-        }
     }
 
     public partial class ScriptableObject : Object
@@ -167,7 +144,6 @@ namespace UnityEngine
     public static partial class Debug
     {
         public static void Log(object message) { Console.WriteLine(message); }
-        public static void LogWarning(object message) { Console.WriteLine(message); }
         public static void LogError(object message) { Console.Error.WriteLine(message); }
         public static void LogException(Exception e) { Console.Error.WriteLine(e); }
     }

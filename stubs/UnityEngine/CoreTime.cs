@@ -14,13 +14,11 @@ namespace UnityEngine
         public static float realtimeSinceStartup { get; internal set; }
         public static int frameCount { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
     public static partial class Application
     {
         public static int targetFrameRate { get; set; } = -1;
-        public static bool isPlaying => true;
     }
 
     public partial class YieldInstruction

@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World = 0,
-        Self = 1,
-    }
-
     public partial class Transform : Component, IEnumerable
     {
         [NoCopy] internal Transform m_Parent;
@@ -21,7 +15,6 @@ namespace UnityEngine
         public Vector3 localPosition { get { return m_LocalPosition; } set { m_LocalPosition = value; } }
         public Quaternion localRotation { get { return m_LocalRotation; } set { m_LocalRotation = value.normalized; } }
         public Vector3 localScale { get { return m_LocalScale; } set { m_LocalScale = value; } }
-        public Vector3 localEulerAngles { get { return m_LocalRotation.eulerAngles; } set { m_LocalRotation = Quaternion.Euler(value); } }
 
         public Vector3 position
         {
@@ -66,8 +59,6 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p) { return localToWorldMatrix.MultiplyPoint3x4(p); }
         public Vector3 InverseTransformPoint(Vector3 p) { return worldToLocalMatrix.MultiplyPoint3x4(p); }
         public Vector3 TransformDirection(Vector3 d) { return rotation * d; }
-        public Vector3 InverseTransformDirection(Vector3 d) { return Quaternion.Inverse(rotation) * d; }
-        public Vector3 TransformVector(Vector3 v) { return localToWorldMatrix.MultiplyVector(v); }
         public Vector3 InverseTransformVector(Vector3 v) { return worldToLocalMatrix.MultiplyVector(v); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r)
@@ -75,38 +66,6 @@ namespace UnityEngine
             position = p;
             rotation = r;
         }
-
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r)
-        {
-            m_LocalPosition = p;
-            localRotation = r;
-        }
-
-        public void Translate(Vector3 v, Space space = Space.Self)
-        {
-            position += space == Space.Self ? TransformDirection(v) : v;
-        }
-
-        public void Rotate(Vector3 eulers, Space space = Space.Self)
-        {
-            Quaternion q = Quaternion.Euler(eulers);
-            if (space == Space.Self) localRotation = m_LocalRotation * q;
-            else rotation = q * rotation;
-        }
-
-        public void Rotate(Vector3 axis, float angle, Space space = Space.Self)
-        {
-            if (space == Space.Self) localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
-            else rotation = Quaternion.AngleAxis(angle, axis) * rotation;
-        }
-
-        public void LookAt(Vector3 target, Vector3 worldUp)
-        {
-            Vector3 d = target - position;
-            if (d.sqrMagnitude > 1e-12f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Vector3 target) { LookAt(target, Vector3.up); }
-        public void LookAt(Transform target) { LookAt(target.position, Vector3.up); }
 
         public Transform parent { get { return m_Parent; } set { SetParent(value, true); } }
 
@@ -119,8 +78,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public void SetParent(Transform p) { SetParent(p, true); }
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -172,38 +129,6 @@ namespace UnityEngine
 
         public int childCount => m_Children.Count;
         public Transform GetChild(int index) { return m_Children[index]; }
-        public int GetSiblingIndex() { return m_Parent == null ? 0 : m_Parent.m_Children.IndexOf(this); }
-
-        public void SetSiblingIndex(int index)
-        {
-            if (m_Parent == null) return;
-            List<Transform> list = m_Parent.m_Children;
-            list.Remove(this);
-            list.Insert(System.Math.Clamp(index, 0, list.Count), this);
-        }
-
-        public void SetAsLastSibling() { SetSiblingIndex(int.MaxValue); }
-        public void SetAsFirstSibling() { SetSiblingIndex(0); }
-
-        public void DetachChildren()
-        {
-            foreach (Transform c in m_Children.ToArray()) c.SetParent(null, true);
-        }
-
-        // Direct child by name, or a path "a/b/c".
-        public Transform Find(string n)
-        {
-            Transform t = this;
-            foreach (string part in n.Split('/'))
-            {
-                Transform next = null;
-                foreach (Transform c in t.m_Children)
-                    if (c.name == part) { next = c; break; }
-                if (next == null) return null;
-                t = next;
-            }
-            return t;
-        }
 
         public IEnumerator GetEnumerator() { return m_Children.ToArray().GetEnumerator(); }
 

@@ -23,20 +23,18 @@ namespace UnityEngine.InputSystem
 
         internal static void Latch()
         {
-            foreach (ButtonControl b in s_Dirty) b.m_Down = b.m_Up = false;
+            foreach (ButtonControl b in s_Dirty) b.m_Down = false;
             s_Dirty.Clear();
         }
     }
 
     public partial class ButtonControl
     {
-        internal bool m_Pressed, m_Down, m_Up;
+        internal bool m_Pressed, m_Down;
 
         public bool isPressed => m_Pressed;
-        // A press (or release) since the last frame end; a tap within one gap still counts.
+        // A press since the last frame end; a tap within one gap still counts.
         public bool wasPressedThisFrame => m_Down;
-        public bool wasReleasedThisFrame => m_Up;
-        public float ReadValue() { return m_Pressed ? 1f : 0f; }
 
         // Host side.
         public void Set(bool pressed)
@@ -44,7 +42,6 @@ namespace UnityEngine.InputSystem
             if (pressed == m_Pressed) return;
             m_Pressed = pressed;
             if (pressed) m_Down = true;
-            else m_Up = true;
             InputState.s_Dirty.Add(this);
         }
     }
@@ -87,13 +84,8 @@ namespace UnityEngine.InputSystem
         public static Gamepad current { get; set; }
 
         public ButtonControl buttonSouth { get; } = new ButtonControl();
-        public ButtonControl buttonEast { get; } = new ButtonControl();
-        public ButtonControl buttonWest { get; } = new ButtonControl();
-        public ButtonControl buttonNorth { get; } = new ButtonControl();
-        public ButtonControl startButton { get; } = new ButtonControl();
         public Vector2Control dpad { get; } = new Vector2Control();
         public Vector2Control leftStick { get; } = new Vector2Control();
-        public Vector2Control rightStick { get; } = new Vector2Control();
     }
 
     // An action is pressed through its one button; the host presses it with Set.
@@ -105,13 +97,9 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public bool enabled { get; private set; } = true;
-        public void Enable() { enabled = true; }
-        public void Disable() { enabled = false; }
 
         public bool IsPressed() { return enabled && m_Button.isPressed; }
         public bool WasPerformedThisFrame() { return enabled && m_Button.wasPressedThisFrame; }
-        public bool WasPressedThisFrame() { return enabled && m_Button.wasPressedThisFrame; }
-        public bool WasReleasedThisFrame() { return enabled && m_Button.wasReleasedThisFrame; }
 
         public void Set(bool pressed) { m_Button.Set(pressed); }
     }

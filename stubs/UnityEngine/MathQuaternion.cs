@@ -47,7 +47,6 @@ namespace UnityEngine
             return m < Mathf.Epsilon ? identity : new Quaternion(q.x / m, q.y / m, q.z / m, q.w / m);
         }
         public Quaternion normalized => Normalize(this);
-        public void Normalize() { this = Normalize(this); }
 
         public static Quaternion AngleAxis(float angle, Vector3 axis)
         {
@@ -55,15 +54,6 @@ namespace UnityEngine
             if (axis.sqrMagnitude == 0f) return identity;
             float h = angle * Mathf.Deg2Rad * 0.5f, s = MathF.Sin(h);
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
-        }
-
-        public void ToAngleAxis(out float angle, out Vector3 axis)
-        {
-            Quaternion q = normalized;
-            if (q.w < 0f) q = new Quaternion(-q.x, -q.y, -q.z, -q.w);
-            angle = 2f * MathF.Acos(Mathf.Clamp(q.w, -1f, 1f)) * Mathf.Rad2Deg;
-            var v = new Vector3(q.x, q.y, q.z);
-            axis = v.sqrMagnitude > 1e-12f ? v.normalized : Vector3.right;
         }
 
         // Rotates z degrees about z, then x about x, then y about y (world axes).
@@ -163,12 +153,6 @@ namespace UnityEngine
             return AngleAxis(Vector3.Angle(a, b), Vector3.AxisBetween(a, b));
         }
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-            return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-        }
-
         public static Quaternion Slerp(Quaternion a, Quaternion b, float t) { return SlerpUnclamped(a, b, Mathf.Clamp01(t)); }
         public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
         {
@@ -186,20 +170,6 @@ namespace UnityEngine
             return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb).normalized;
         }
 
-        public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
-        {
-            t = Mathf.Clamp01(t);
-            if (Dot(a, b) < 0f) b = new Quaternion(-b.x, -b.y, -b.z, -b.w);
-            return new Quaternion(a.x + (b.x - a.x) * t, a.y + (b.y - a.y) * t, a.z + (b.z - a.z) * t, a.w + (b.w - a.w) * t).normalized;
-        }
-
-        public static Quaternion RotateTowards(Quaternion from, Quaternion to, float maxDegreesDelta)
-        {
-            float angle = Angle(from, to);
-            if (angle == 0f) return to;
-            return SlerpUnclamped(from, to, MathF.Min(1f, maxDegreesDelta / angle));
-        }
-
         public bool Equals(Quaternion o) { return x == o.x && y == o.y && z == o.z && w == o.w; }
         public override bool Equals(object o) { return o is Quaternion q && Equals(q); }
         public override int GetHashCode() { return HashCode.Combine(x, y, z, w); }
@@ -214,14 +184,6 @@ namespace UnityEngine
     public partial struct Matrix4x4 : IEquatable<Matrix4x4>
     {
         public float m00, m10, m20, m30, m01, m11, m21, m31, m02, m12, m22, m32, m03, m13, m23, m33;
-
-        public Matrix4x4(Vector4 c0, Vector4 c1, Vector4 c2, Vector4 c3)
-        {
-            m00 = c0.x; m10 = c0.y; m20 = c0.z; m30 = c0.w;
-            m01 = c1.x; m11 = c1.y; m21 = c1.z; m31 = c1.w;
-            m02 = c2.x; m12 = c2.y; m22 = c2.z; m32 = c2.w;
-            m03 = c3.x; m13 = c3.y; m23 = c3.z; m33 = c3.w;
-        }
 
         public static Matrix4x4 zero => new Matrix4x4();
         public static Matrix4x4 identity => new Matrix4x4 { m00 = 1f, m11 = 1f, m22 = 1f, m33 = 1f };
@@ -260,9 +222,6 @@ namespace UnityEngine
         }
 
         public Vector4 GetColumn(int i) { return new Vector4(this[0, i], this[1, i], this[2, i], this[3, i]); }
-        public Vector4 GetRow(int i) { return new Vector4(this[i, 0], this[i, 1], this[i, 2], this[i, 3]); }
-        public void SetColumn(int i, Vector4 v) { this[0, i] = v.x; this[1, i] = v.y; this[2, i] = v.z; this[3, i] = v.w; }
-        public Vector3 GetPosition() { return new Vector3(m03, m13, m23); }
 
         public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
         {
@@ -271,25 +230,6 @@ namespace UnityEngine
                 for (int j = 0; j < 4; j++)
                     r[i, j] = a[i, 0] * b[0, j] + a[i, 1] * b[1, j] + a[i, 2] * b[2, j] + a[i, 3] * b[3, j];
             return r;
-        }
-
-        public static Vector4 operator *(Matrix4x4 m, Vector4 v)
-        {
-            return new Vector4(
-                m.m00 * v.x + m.m01 * v.y + m.m02 * v.z + m.m03 * v.w,
-                m.m10 * v.x + m.m11 * v.y + m.m12 * v.z + m.m13 * v.w,
-                m.m20 * v.x + m.m21 * v.y + m.m22 * v.z + m.m23 * v.w,
-                m.m30 * v.x + m.m31 * v.y + m.m32 * v.z + m.m33 * v.w);
-        }
-
-        public static bool operator ==(Matrix4x4 a, Matrix4x4 b) { return a.Equals(b); }
-        public static bool operator !=(Matrix4x4 a, Matrix4x4 b) { return !a.Equals(b); }
-
-        public Vector3 MultiplyPoint(Vector3 p)
-        {
-            Vector4 r = this * new Vector4(p.x, p.y, p.z, 1f);
-            float w = r.w == 0f ? 1f : 1f / r.w;
-            return new Vector3(r.x * w, r.y * w, r.z * w);
         }
 
         public Vector3 MultiplyPoint3x4(Vector3 p)
@@ -306,18 +246,6 @@ namespace UnityEngine
                 m00 * v.x + m01 * v.y + m02 * v.z,
                 m10 * v.x + m11 * v.y + m12 * v.z,
                 m20 * v.x + m21 * v.y + m22 * v.z);
-        }
-
-        public static Matrix4x4 Translate(Vector3 v)
-        {
-            Matrix4x4 m = identity;
-            m.m03 = v.x; m.m13 = v.y; m.m23 = v.z;
-            return m;
-        }
-
-        public static Matrix4x4 Scale(Vector3 v)
-        {
-            return new Matrix4x4 { m00 = v.x, m11 = v.y, m22 = v.z, m33 = 1f };
         }
 
         public static Matrix4x4 Rotate(Quaternion q)
@@ -340,18 +268,6 @@ namespace UnityEngine
             return m;
         }
 
-        public Vector3 lossyScale
-        {
-            get
-            {
-                var c0 = new Vector3(m00, m10, m20);
-                var c1 = new Vector3(m01, m11, m21);
-                var c2 = new Vector3(m02, m12, m22);
-                float det = Vector3.Dot(Vector3.Cross(c0, c1), c2);
-                return new Vector3(det < 0f ? -c0.magnitude : c0.magnitude, c1.magnitude, c2.magnitude);
-            }
-        }
-
         // Rotation part, with scale removed.
         public Quaternion rotation
         {
@@ -361,18 +277,6 @@ namespace UnityEngine
                 var c2 = new Vector3(m02, m12, m22);
                 if (c2.sqrMagnitude < 1e-12f || c1.sqrMagnitude < 1e-12f) return Quaternion.identity;
                 return Quaternion.LookRotation(c2, c1);
-            }
-        }
-
-        public Matrix4x4 transpose
-        {
-            get
-            {
-                var r = new Matrix4x4();
-                for (int i = 0; i < 4; i++)
-                    for (int j = 0; j < 4; j++)
-                        r[i, j] = this[j, i];
-                return r;
             }
         }
 

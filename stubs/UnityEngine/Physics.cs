@@ -11,8 +11,6 @@ namespace UnityEngine
         public Vector3 normal { get; set; }
         public float distance { get; set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
     }
 
     public partial struct LayerMask
@@ -80,15 +78,6 @@ namespace UnityEngine
                 if (c.Overlaps(position, radius)) results[n++] = c;
             }
             return n;
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var found = new List<Collider>();
-            foreach (var c in Live(layerMask, queryTriggerInteraction))
-                if (c.Overlaps(position, radius)) found.Add(c);
-            return found.ToArray();
         }
 
         // Enabled colliders on active objects whose layer is in the mask.

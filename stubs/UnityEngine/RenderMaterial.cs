@@ -5,7 +5,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4, Int = 5 }
+    public enum ShaderPropertyType { Color = 0, Vector = 1, Float = 2, Range = 3, Texture = 4 }
 }
 
 namespace UnityEngine
@@ -101,9 +101,7 @@ namespace UnityEngine
         public Texture GetTexture(string name) { return Get<Texture>(name); }
         public void SetColor(string name, Color value) { values[name] = value; }
         public Color GetColor(string name) { return Get<Color>(name); }
-        public void SetFloat(string name, float value) { values[name] = value; }
         public float GetFloat(string name) { return Get<float>(name); }
-        public void SetVector(string name, Vector4 value) { values[name] = value; }
         public Vector4 GetVector(string name)
         {
             object v = Value(name);
@@ -111,8 +109,6 @@ namespace UnityEngine
         }
 
         public void EnableKeyword(string keyword) { keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return keywords.Contains(keyword); }
 
         // A value set on the material, else the shader's default.
         private object Value(string name)

@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 }
 
 namespace UnityEngine
@@ -60,66 +60,22 @@ namespace UnityEngine
             norms = n;
         }
 
-        internal Mesh Duplicate()
-        {
-            return new Mesh
-            {
-                name = name, verts = verts, norms = norms, uvs = uvs, tris = tris, binds = binds, bounds = bounds,
-            };
-        }
-
         private static T[] Copy<T>(T[] a) { return a == null ? new T[0] : (T[])a.Clone(); }
     }
 
     public partial class MeshFilter : Component
     {
-        private Mesh own;
-
         public Mesh sharedMesh { get; set; }
-
-        // The first read makes a copy this filter owns.
-        public Mesh mesh
-        {
-            get
-            {
-                if (own == null || !ReferenceEquals(own, sharedMesh))
-                {
-                    own = sharedMesh != null ? sharedMesh.Duplicate() : new Mesh();
-                    own.name = (sharedMesh != null ? sharedMesh.name : "") + " Instance";
-                    sharedMesh = own;
-                }
-                return own;
-            }
-            set { own = value; sharedMesh = value; }
-        }
     }
 
     public partial class Renderer : Component
     {
-        private Material own;
-
         public bool enabled { get; set; } = true;
         public Material sharedMaterial { get; set; }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public uint renderingLayerMask { get; set; } = 1u;
         public bool forceRenderingOff { get; set; }
-
-        // The first read makes a copy this renderer owns.
-        public Material material
-        {
-            get
-            {
-                if (sharedMaterial != null && !ReferenceEquals(own, sharedMaterial))
-                {
-                    own = new Material(sharedMaterial);
-                    own.name = sharedMaterial.name + " (Instance)";
-                    sharedMaterial = own;
-                }
-                return sharedMaterial;
-            }
-            set { own = value; sharedMaterial = value; }
-        }
 
         public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
 
@@ -194,7 +150,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
 
         public void SetPosition(int index, Vector3 position) { points[index] = position; }
-        public Vector3 GetPosition(int index) { return points[index]; }
 
         internal override Bounds LocalBounds()
         {

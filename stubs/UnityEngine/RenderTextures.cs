@@ -4,11 +4,11 @@ using System.IO;
 
 namespace UnityEngine
 {
-    public enum TextureFormat { RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point = 0, Bilinear = 1, Trilinear = 2 }
-    public enum TextureWrapMode { Repeat = 0, Clamp = 1, Mirror = 2, MirrorOnce = 3 }
-    public enum RenderTextureFormat { ARGB32 = 0, Depth = 1, ARGBHalf = 2, Default = 7 }
-    public enum RenderTextureReadWrite { Default = 0, Linear = 1, sRGB = 2 }
+    public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
+    public enum FilterMode { Point = 0, Bilinear = 1 }
+    public enum TextureWrapMode { Repeat = 0, Clamp = 1 }
+    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum RenderTextureReadWrite { Default = 0, sRGB = 2 }
 
     public partial class Texture : Object
     {
@@ -59,21 +59,7 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) pixels[i] = Store(colors[i]);
         }
 
-        // Out-of-range coordinates wrap or clamp by wrapMode.
-        public Color GetPixel(int x, int y)
-        {
-            CheckReadable();
-            return pixels[Wrap(y, height) * width + Wrap(x, width)];
-        }
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            CheckReadable();
-            if (x >= 0 && y >= 0 && x < width && y < height) pixels[y * width + x] = Store(color);
-        }
-
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             if (makeNoLongerReadable) readable = false;
@@ -110,12 +96,6 @@ namespace UnityEngine
             return c;
         }
 
-        private int Wrap(int v, int n)
-        {
-            if (wrapMode == TextureWrapMode.Repeat) return ((v % n) + n) % n;
-            return Math.Clamp(v, 0, n - 1);
-        }
-
         private void CheckReadable()
         {
             if (!readable) throw new InvalidOperationException("Texture '" + name + "' is not readable");
@@ -128,8 +108,6 @@ namespace UnityEngine
 
         public int depth { get; private set; }
         public RenderTextureFormat format { get; private set; }
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {

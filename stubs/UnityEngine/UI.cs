@@ -5,7 +5,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     public partial class RectTransform : Transform
     {
@@ -59,8 +59,6 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) { listeners.Add(call); }
-        public void RemoveListener(UnityAction call) { listeners.Remove(call); }
-        public void RemoveAllListeners() { listeners.Clear(); }
 
         public void Invoke()
         {

@@ -248,14 +248,6 @@ namespace PerfectRandom.Sulfur.Core
     {
         public ItemDefinition item;
         public Room room;
-
-        // Into the backpack if it fits.
-        public bool PickUp()
-        {
-            if (!UIManager.Instance.PlayerBackpackGrid.AddItem(item)) return false;
-            Destroy(gameObject);
-            return true;
-        }
     }
 
     // A room of the level: units find theirs by position.

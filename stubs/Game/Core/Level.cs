@@ -16,7 +16,7 @@
 //   quick slot: level.player.UseQuickSlot(0..2); level.player.quickSlots[i].item.
 //   pause menu: GameManager.Instance.SetPaused(true|false) (or Escape); level.pauseMenu.lastClicked;
 //               it opens with its inert backdrop selected; the game itself does no pad navigation.
-//   spawn menu: DevToolsManager.Instance.OpenSpawnMenu(), .spawnMenuItems, .SpawnMenuItem(i).
+//   spawn menu: DevToolsManager.Instance.OpenSpawnMenu(), .spawnMenuItems.
 //   state:      player.Stats / IsAlive, npc.Stats / transform.position / IsAlive, item.LocalizedDisplayName,
 //               breakable (null once broken), web (null once cut), InteractionManager.Instance.pickups,
 //               GameManager.Instance.gameState / GodMode, AudioSource.Played.

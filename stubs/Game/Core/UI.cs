@@ -112,14 +112,5 @@ namespace PerfectRandom.Sulfur.Core.DevTools
         {
             spawnMenuItems.Add(def);
         }
-
-        // Into the backpack, or dropped in front of the player when it is full.
-        public void SpawnMenuItem(int index)
-        {
-            var def = spawnMenuItems[index];
-            var gm = GameManager.Instance;
-            if (UIManager.Instance.PlayerBackpackGrid.AddItem(def)) return;
-            InteractionManager.Instance.SpawnPickup(gm.PlayerScript.PositionInFrontOf(), false, def, gm.PlayerUnit.currentRoom);
-        }
     }
 }

@@ -11,7 +11,7 @@ namespace PerfectRandom.Sulfur.Core.Weapons
 {
     public enum WeaponTypes { Gun, Melee }
 
-    public enum MeleeParryTypes { Default, Projectile }
+    public enum MeleeParryTypes { Default }
 
     public enum ProjectileEffect { None, MeleeDust }
 
