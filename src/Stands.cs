@@ -146,27 +146,9 @@ namespace SulfurBizarre
 
             //Everything the stand does not take is made invisible rather than removed:
             //renderers are switched off and their meshes cut off.
-            Material forLook = null;
-            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
-            {
-                var mm = r.sharedMaterial;
-                //The hands lend their material to the stand's arms; stands without arms
-                //of their own, and the combined Tusk, keep them shown.
-                if (mm != null && mm.name.StartsWith("Hands"))
-                {
-                    if (forLook == null) forLook = mm;
-                    // Keeps the hands' skinning updating even when Unity judges them off screen.
-                    if (r is SkinnedMeshRenderer hs) hs.updateWhenOffscreen = true;
-                    if (!s.arms || s.combo) continue;
-                }
-                // The mesh is cut as well, so a renderer that is switched back on still draws
-                // nothing.
-                if (r is SkinnedMeshRenderer sr) sr.sharedMesh = null;
-                else if (r.TryGetComponent(out MeshFilter mf)) mf.sharedMesh = null;
-                r.enabled = false;
-            }
-            //The gun's caliber visuals are hidden too.
-            foreach (var cv in prefab.GetComponentsInChildren<CaliberModelVisual>(true)) cv.gameObject.SetActive(false);
+            //The hands lend their material to the stand's arms; stands without arms
+            //of their own, and the combined Tusk, keep them shown.
+            Material forLook = Hide(prefab, !s.arms || s.combo);
             if (!s.arms) return;
 
             // A copy, so giving it the stand's texture leaves the hands' own material untouched.
@@ -209,6 +191,32 @@ namespace SulfurBizarre
             }
 
             Plugin.Log.LogInfo("Stands: " + s.name + " ready (" + (s.arms ? "stand arms" : "own hands") + ")");
+        }
+
+        //Hides a weapon prefab's own meshes, all but the hands when they are kept, and returns
+        //the hands' material.
+        internal static Material Hide(GameObject prefab, bool keepHands)
+        {
+            Material forLook = null;
+            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
+            {
+                var mm = r.sharedMaterial;
+                if (mm != null && mm.name.StartsWith("Hands"))
+                {
+                    if (forLook == null) forLook = mm;
+                    // Keeps the hands' skinning updating even when Unity judges them off screen.
+                    if (r is SkinnedMeshRenderer hs) hs.updateWhenOffscreen = true;
+                    if (keepHands) continue;
+                }
+                // The mesh is cut as well, so a renderer that is switched back on still draws
+                // nothing.
+                if (r is SkinnedMeshRenderer sr) sr.sharedMesh = null;
+                else if (r.TryGetComponent(out MeshFilter mf)) mf.sharedMesh = null;
+                r.enabled = false;
+            }
+            //The gun's caliber visuals are hidden too.
+            foreach (var cv in prefab.GetComponentsInChildren<CaliberModelVisual>(true)) cv.gameObject.SetActive(false);
+            return forLook;
         }
 
         //Mirrors a mesh across X in place.

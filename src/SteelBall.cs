@@ -49,22 +49,7 @@ namespace SulfurBizarre
         {
             //The same hiding as the stands' gun: the hands stay, everything else is
             //switched off with its mesh cut.
-            Material hands = null;
-            foreach (var r in prefab.GetComponentsInChildren<Renderer>(true))
-            {
-                var mm = r.sharedMaterial;
-                if (mm != null && mm.name.StartsWith("Hands"))
-                {
-                    if (hands == null) hands = mm;
-                    // Keeps the hands' skinning updating even when Unity judges them off screen.
-                    if (r is SkinnedMeshRenderer hs) hs.updateWhenOffscreen = true;
-                    continue;
-                }
-                if (r is SkinnedMeshRenderer sr) sr.sharedMesh = null;
-                else if (r.TryGetComponent(out MeshFilter mf)) mf.sharedMesh = null;
-                r.enabled = false;
-            }
-            foreach (var cv in prefab.GetComponentsInChildren<CaliberModelVisual>(true)) cv.gameObject.SetActive(false);
+            Material hands = Stands.Hide(prefab, true);
 
             var bone = Items.FindBone(prefab.transform, Plugin.SteelBallBone.Value);
             if (bone == null)
