@@ -785,6 +785,8 @@ internal class ArmPose
     public Vector3 TipDir(int side, int finger)
     {
         var chain = arms[side].fingers[finger];
+        // A missing last bone gives the hand's own finger direction, as FingerTip gives the wrist.
+        if (chain[chain.Length - 1] == null) return FingerDir(side);
         return LastSegment(arms[side], chain).normalized;
     }
 

@@ -49,7 +49,7 @@ namespace SulfurBizarre
         {
             // Cleared first, so it is off even when the capture throws.
             Requested = false;
-            GameObject rig = null; RenderTexture tex = null;
+            GameObject rig = null; RenderTexture tex = null; Texture2D tex2 = null;
             try
             {
                 string dir = Path.Combine(Path.GetDirectoryName(typeof(HandCam).Assembly.Location), "handshots");
@@ -68,7 +68,7 @@ namespace SulfurBizarre
                 cam.cullingMask = 1 << layer;
                 tex = new RenderTexture(384, 384, 24, RenderTextureFormat.ARGB32);
                 cam.targetTexture = tex;
-                Texture2D tex2 = new Texture2D(384, 384, TextureFormat.RGB24, false);
+                tex2 = new Texture2D(384, 384, TextureFormat.RGB24, false);
                 for (int hand = 0; hand < 2; hand++)
                 {
                     if (!centres[hand].HasValue || !pose.Has(hand)) continue;
@@ -106,14 +106,14 @@ namespace SulfurBizarre
                                            tex2.EncodeToPNG());
                     }
                 }
-                UnityEngine.Object.Destroy(tex2);
                 Plugin.Log.LogInfo("Hand shots saved to " + dir);
             }
             catch (Exception e) { Plugin.Log.LogError("Hand shots: " + e); }
             finally
             {
-                // Runs on failure too, so the rig and its texture are not left in the scene.
+                // Runs on failure too, so the rig and its textures are not left in the scene.
                 if (rig != null) UnityEngine.Object.Destroy(rig);
+                if (tex2 != null) UnityEngine.Object.Destroy(tex2);
                 if (tex != null) { tex.Release(); UnityEngine.Object.Destroy(tex); }
             }
         }

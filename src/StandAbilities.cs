@@ -390,6 +390,8 @@ namespace SulfurBizarre
         private static readonly List<Transform> pillars = new List<Transform>();
         private static GameObject pillarRoot;
         private static Sprite pillarSprite;
+        // One material for every pillar, made once; each renderer keeps its own colour.
+        private static Material pillarMaterial;
         private static GameObject glow;
 
         private static Npc NearestToAim(float range, float maxAngle)
@@ -432,7 +434,8 @@ namespace SulfurBizarre
                 SpriteRenderer sr = g.AddComponent<SpriteRenderer>();
                 sr.sprite = pillarSprite;
                 Shader sh = Shader.Find("Sprites/Default");
-                if (sh != null) sr.sharedMaterial = new Material(sh);
+                if (sh != null && pillarMaterial == null) pillarMaterial = new Material(sh);
+                if (sh != null) sr.sharedMaterial = pillarMaterial;
                 sr.color = new Color(1f, 0.85f, 0.35f, Plugin.LoveTrainPillarAlpha.Value);
                 sr.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 sr.receiveShadows = false;

@@ -921,6 +921,7 @@ internal class StandRunner : MonoBehaviour
 
         Vector3 pos = at;
         float t = 0f, trail = 0f, stall = 0f, spin = 0f, lastGap = float.MaxValue;
+        bool arrived = false;
         // The crawl lasts at most 5 s.
         while (target != null && target.IsAlive && t < 5f && hole != null)
         {
@@ -930,8 +931,8 @@ internal class StandRunner : MonoBehaviour
             Vector3 tox = Vector3.ProjectOnPlane(goal - pos, normal);     // slide along the surface
             float gap = tox.magnitude;
             // Within 0.5 m along the surface, or 0.9 m in a straight line, the hole has arrived.
-            if (gap < 0.5f) break;
-            if ((goal - pos).magnitude < 0.9f) break;
+            if (gap < 0.5f) { arrived = true; break; }
+            if ((goal - pos).magnitude < 0.9f) { arrived = true; break; }
 
             // Stall time accumulates whenever a step fails to beat the best gap so far by 0.01 m.
             // After 0.25 s without progress, the crawl ends.
@@ -969,9 +970,9 @@ internal class StandRunner : MonoBehaviour
             yield return null;
         }
 
-        // Any exit from the loop with the target still alive and the hole still present ends in
-        // this strike.
-        if (target != null && target.IsAlive && hole != null)
+        // Only a hole that arrived, with the target still alive, ends in this strike; the others
+        // wither.
+        if (arrived && target != null && target.IsAlive && hole != null)
         {
             Vector3 center = target.transform.position + Vector3.up * 1.1f;
             Tracer(pos + normal * 0.05f, center, special: true);

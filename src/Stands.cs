@@ -219,12 +219,13 @@ namespace SulfurBizarre
             return forLook;
         }
 
-        //Mirrors a mesh across X in place.
+        //Mirrors a mesh across X in place, its triangles turned round so their faces still face out.
         static Mesh Mirror(Mesh m)
         {
-            var v = m.vertices; var n = m.normals;
+            var v = m.vertices; var n = m.normals; var t = m.triangles;
             for (int i = 0; i < v.Length; i++) { v[i].x = -v[i].x; n[i].x = -n[i].x; }
-            m.vertices = v; m.normals = n; m.RecalculateBounds();
+            for (int i = 0; i + 2 < t.Length; i += 3) (t[i + 1], t[i + 2]) = (t[i + 2], t[i + 1]);
+            m.vertices = v; m.normals = n; m.triangles = t; m.RecalculateBounds();
             return m;
         }
 

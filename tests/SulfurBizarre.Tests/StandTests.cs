@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using NodeCanvas.BehaviourTrees;
 using PerfectRandom.Sulfur.Core;
 using PerfectRandom.Sulfur.Core.Units;
@@ -32,7 +33,8 @@ namespace SulfurBizarre.Tests
     public class StandTests
     {
         // Job 12: The World wears its model's arms on both arms of the gun; the gun shows
-        // nothing of its own and fires no bullet (the pistols, aimed the same, do).
+        // nothing of its own and fires no bullet (the pistols, aimed the same, do). A left arm
+        // mirrored from the right keeps its faces turned out: its winding gives its normals back.
         [Fact]
         public void TheWorldWearsStandArmsAndItsGunFiresNoBullets()
         {
@@ -53,6 +55,13 @@ namespace SulfurBizarre.Tests
             Assert.Equal(24, w.iAmmoCurrent);
             Play.Do("equip Star and Witness", "fire 0.5");
             Assert.True(Play.Health(soldier) < 400f);
+
+            var model = Stands.ById("the_world").model;
+            var mirror = typeof(Stands).GetMethod("Mirror", BindingFlags.NonPublic | BindingFlags.Static);
+            var hand = (Mesh)mirror.Invoke(null, new object[] { model.MeshFor(model.Find(new[] { "bipedHandRight" })) });
+            Vector3[] normals = hand.normals;
+            hand.RecalculateNormals();
+            Assert.All(normals.Zip(hand.normals), n => Assert.True(Vector3.Dot(n.First, n.Second) > 0.99f));
         }
 
         // Job 13: one barrage blow: damage ahead (not behind), afterimage fists, one shed part,

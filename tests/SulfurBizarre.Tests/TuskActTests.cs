@@ -35,7 +35,8 @@ namespace SulfurBizarre.Tests
         }
 
         // Job 16: the homing shot into a wall leaves a hole that slides to the nearest NPC and
-        // strikes it for Nail2 * 1.5.
+        // strikes it for Nail2 * 1.5; a hole that runs off the top of the wall toward an NPC
+        // above it withers without a strike.
         [Fact]
         public void Act2HomingHoleSlidesToTheNearestNpc()
         {
@@ -43,7 +44,12 @@ namespace SulfurBizarre.Tests
             var spider = level.npcs[2];
             Plugin.Nail2.Value = 40f;
             Hold("tusk_act2");
-            Play.Do("look 80 0", "alt");
+            spider.transform.position = new Vector3(4f, 9f, 6f);
+            Play.Do("look 80 0", "alt", "wait 2");
+            Assert.Equal(150f, Play.Health(spider));
+
+            spider.transform.position = new Vector3(4f, 0f, 6f);
+            Play.Do("alt");
             Assert.Equal(150f, Play.Health(spider));
             Play.Do("wait 2");
             Assert.Equal(90f, Play.Health(spider));
