@@ -639,16 +639,16 @@ internal class ArmPose
             if (chain.Length == 0 || chain[0] == null) continue;
 
             {
-                var index = a.fingers[2].Length > 0 ? a.fingers[2][0] : null;
+                var middle = a.fingers[2].Length > 0 ? a.fingers[2][0] : null;
                 // Spread is measured from the knuckle of a.fingers[2], which itself is only
                 // straightened. For the thumb, the spread direction is taken from a.fingers[1].
-                if (f != 2 && index != null)
+                if (f != 2 && middle != null)
                 {
                     var palmX = Vector3.ProjectOnPlane(
                         Vector3.ProjectOnPlane((f == 0 && a.fingers[1].Length > 0
                                                         && a.fingers[1][0] != null
                                                     ? a.fingers[1][0]
-                                                    : chain[0]).position - index.position,
+                                                    : chain[0]).position - middle.position,
                             normal), BoneDir(a, a.fingers[2], 0));
                     var axis = BoneDir(a, a.fingers[2], 0);
                     var dir = BoneDir(a, chain, 0);

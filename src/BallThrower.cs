@@ -600,8 +600,8 @@ namespace SulfurBizarre
 
             bool charging = w.IsMeleeCharging();
             // held means the hands are up (alt pressed on the move is already the hold)
-            EquipmentManager em2 = StaticInstance<GameManager>.Instance.EquipmentManager;
-            bool altNow = w.InAlternativeState || (charging && em2 != null && em2.alternativeMeleePressed);
+            EquipmentManager em = StaticInstance<GameManager>.Instance.EquipmentManager;
+            bool altNow = w.InAlternativeState || (charging && em != null && em.alternativeMeleePressed);
             bool held = armVisible && (altNow || charging);
             Steady = held;
             charge = held ? charge + dt : 0;

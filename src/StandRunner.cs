@@ -178,7 +178,7 @@ internal class StandRunner : MonoBehaviour
     }
 
     // camera space -> world space: via the base game's viewmodel camera
-    private Vector3 Kit_ViewToWorld(Vector3 p, Camera cam)
+    private Vector3 ViewToWorld(Vector3 p, Camera cam)
     {
         Camera wc = StaticInstance<GameManager>.Instance.EquipmentManager?.weaponCamera;
         if (wc == null) return p;
@@ -333,9 +333,9 @@ internal class StandRunner : MonoBehaviour
         var vs = new Vector3[(n + 1) * 2];
         var uvs = new Vector2[vs.Length];
         var tris = new int[n * 6];
-        for (int sde = 0; sde < 2; sde++)
+        for (int face = 0; face < 2; face++)
         {
-            int baseV = sde * (n + 1);
+            int baseV = face * (n + 1);
             vs[baseV] = Vector3.zero;
             uvs[baseV] = new Vector2(0.5f * uScale, 0.5f);
             for (int i = 0; i < n; i++)
@@ -343,10 +343,10 @@ internal class StandRunner : MonoBehaviour
                 vs[baseV + 1 + i] = outline[i];
                 uvs[baseV + 1 + i] = new Vector2((outline[i].x + 0.5f) * uScale, outline[i].y + 0.5f);
                 int j = (i + 1) % n;
-                int t = (sde * n + i) * 3;
+                int t = (face * n + i) * 3;
                 // The back face repeats the front with reversed winding, so the piece shows from
                 // both sides under a culling shader.
-                if (sde == 0) { tris[t] = baseV; tris[t + 1] = baseV + 1 + j; tris[t + 2] = baseV + 1 + i; }
+                if (face == 0) { tris[t] = baseV; tris[t + 1] = baseV + 1 + j; tris[t + 2] = baseV + 1 + i; }
                 else { tris[t] = baseV; tris[t + 1] = baseV + 1 + i; tris[t + 2] = baseV + 1 + j; }
             }
         }
@@ -928,8 +928,8 @@ internal class StandRunner : MonoBehaviour
             float dt = Time.deltaTime;
             t += dt;
             Vector3 goal = target.transform.position + Vector3.up * 0.15f;
-            Vector3 tox = Vector3.ProjectOnPlane(goal - pos, normal);     // slide along the surface
-            float gap = tox.magnitude;
+            Vector3 toGoal = Vector3.ProjectOnPlane(goal - pos, normal);     // slide along the surface
+            float gap = toGoal.magnitude;
             // Within 0.5 m along the surface, or 0.9 m in a straight line, the hole has arrived.
             if (gap < 0.5f) { arrived = true; break; }
             if ((goal - pos).magnitude < 0.9f) { arrived = true; break; }
@@ -941,7 +941,7 @@ internal class StandRunner : MonoBehaviour
             if (stall > 0.25f) break; // wedged: withered
 
             // The hole moves at 9 m/s and never steps past the goal.
-            Vector3 delta = tox / gap * Mathf.Min(9f * dt, gap);
+            Vector3 delta = toGoal / gap * Mathf.Min(9f * dt, gap);
             Vector3 next = pos + delta;
             // A wall in the way: climb onto it. Otherwise stick to the surface
             // under the next step, or wither with none there

@@ -89,10 +89,11 @@ namespace SulfurBizarre
         internal static ConfigEntry<float> ThrowSpeed, ThrowRange, ThrowDamageMultiplier, ThrowAimAssistAngle;
         internal static ConfigEntry<bool> ThrowPierces;
         /// <summary>
-        /// SpinTickDamage is bound to the key "SpinTickMultiplierOld" and is a multiplier of melee
-        /// damage. The flat per-tick value is SpinTick, and that one uses the key "SpinTickDamage".
+        /// SpinTickMultiplier is bound to the key "SpinTickMultiplierOld" and is a multiplier of
+        /// melee damage. The flat per-tick value is SpinTick, and that one uses the key
+        /// "SpinTickDamage".
         /// </summary>
-        internal static ConfigEntry<float> ChargedDamageMultiplier, SpinTickDamage, SpinDuration;
+        internal static ConfigEntry<float> ChargedDamageMultiplier, SpinTickMultiplier, SpinDuration;
         /// <summary>
         /// Flat damages, separate from the multipliers above. With the defaults a parried attacker
         /// takes 50 every half second for SpinDuration 4 s, about 8 ticks or 400 in total.
@@ -136,10 +137,10 @@ namespace SulfurBizarre
             ArmPoseFrom = Config.Bind("SteelBall", "ArmPoseFrom", "Weapon_StarAndWitness", "The weapon whose idle arm pose the hands start from (the dual pistols show both hands). Empty: use HandSide/HandDown/HandForward.");
             PalmUpAtRest = Config.Bind("SteelBall", "PalmUpAtRest", false, "At rest the hands turn palm up with the ball resting on the palm (off: the dual pistols' grip).");
             StandArmRoll = Config.Bind("Stands", "ArmRoll", 0f, "Degrees the stand's arm pieces turn round the arm (fitting them to the player's arms).");
-            TestFireKey = Config.Bind("Debug", "TestFireKey", K(Key.F6), "Hold: fires the stand (testing without a mouse).");
-            TestAbilityKey = Config.Bind("Debug", "TestAbilityKey", K(Key.F7), "Press/hold: the stand's ability (testing without a mouse).");
-            TestSpawnKey = Config.Bind("Debug", "TestSpawnKey", K(Key.F11), "Spawns an enemy a few metres ahead (testing).");
-            TestGodKey = Config.Bind("Debug", "TestGodModeKey", K(Key.F12), "Toggles god mode (testing).");
+            TestFireKey = Config.Bind("Debug", "TestFireKey", Unbound(Key.F6), "Hold: fires the stand (testing without a mouse).");
+            TestAbilityKey = Config.Bind("Debug", "TestAbilityKey", Unbound(Key.F7), "Press/hold: the stand's ability (testing without a mouse).");
+            TestSpawnKey = Config.Bind("Debug", "TestSpawnKey", Unbound(Key.F11), "Spawns an enemy a few metres ahead (testing).");
+            TestGodKey = Config.Bind("Debug", "TestGodModeKey", Unbound(Key.F12), "Toggles god mode (testing).");
             TestSpawnDistance = Config.Bind("Debug", "TestSpawnDistance", 2.5f, "Metres ahead the test enemy appears.");
             TestEnemy = Config.Bind("Debug", "TestEnemy", "", "Part of the unit name to spawn with the test key (empty: cycle through Corrupted/Condemned units).");
             StandHandSide = Config.Bind("Stands", "HandSide", 0.16f, "Arm stands: how far each fist is held to its side, metres from the camera.");
@@ -192,7 +193,7 @@ namespace SulfurBizarre
             ThumbCurl = Config.Bind("SteelBall", "ThumbCurl", 0.5f, "How much the thumb bends, as a share of FingerGrip.");
             ThumbAcross = Config.Bind("SteelBall", "ThumbAcross", 0.45f, "How far the thumb swings across over the ball (0..1).");
             HandShots = Config.Bind("Debug", "HandShots", false, "Photograph the hands (handshots/ folder) whenever this file changes.");
-            HandShotKey = Config.Bind("Debug", "HandShotKey", K(Key.F10), "Photograph the hands now.");
+            HandShotKey = Config.Bind("Debug", "HandShotKey", Unbound(Key.F10), "Photograph the hands now.");
             HexDown = Config.Bind("SteelBall", "HexagonDown", 0.35f, "Held balls: how far the hexagon tips down from pointing straight out of the palm.");
             HexIn = Config.Bind("SteelBall", "HexagonInward", 0.35f, "Held balls: how far the hexagon tips toward the middle of the screen.");
             ThrowReleaseDelay = Config.Bind("SteelBall", "ThrowReleaseDelay", 0.06f, "Seconds into the hand's fire animation before the ball leaves it.");
@@ -200,7 +201,7 @@ namespace SulfurBizarre
             RefLift = Config.Bind("SteelBall", "ArmPoseLift", 0f, "Raise (or lower, negative) the hands from that pose, metres.");
             PalmFlip = Config.Bind("SteelBall", "PalmFlip", false, "Turn this on if the hands show their backs instead of their palms.");
             FingerCurl = Config.Bind("SteelBall", "FingerGrip", 38f, "Degrees each finger joint bends round the ball.");
-            ReloadKey = Config.Bind("Debug", "ReloadConfigKey", K(Key.F9), "Re-reads this config file while playing (for tuning).");
+            ReloadKey = Config.Bind("Debug", "ReloadConfigKey", Unbound(Key.F9), "Re-reads this config file while playing (for tuning).");
             PalmAlong = Config.Bind("SteelBall", "PalmAlong", 0.7f, "Ball position from the wrist (0) to the middle finger's root (1).");
             PalmOut = Config.Bind("SteelBall", "PalmOutRatio", 0.55f, "How far the ball sits out from the palm, in palm lengths (negative: the back of the hand).");
             BallSize = Config.Bind("SteelBall", "HeldBallSize", 0.28f, "Held ball radius, in palm lengths (wrist to middle finger root).");
@@ -214,7 +215,7 @@ namespace SulfurBizarre
             ThrowAimAssistAngle = Config.Bind("SteelBall", "AimAssistAngle", 20f, "Enemies this many degrees off your aim get homed in on.");
             ThrowPierces = Config.Bind("SteelBall", "Pierces", false, "Keep flying through the target instead of coming back after the first hit.");
             ChargedDamageMultiplier = Config.Bind("SteelBall", "ChargedDamageMultiplier", 3f, "Charged throw (block + attack) damage = melee damage x this. It flies through enemies and leaves the Spin in them.");
-            SpinTickDamage = Config.Bind("SteelBall", "SpinTickMultiplierOld", 0.25f, "The Spin (charged hits, parried melee attackers): melee damage x this every half second.");
+            SpinTickMultiplier = Config.Bind("SteelBall", "SpinTickMultiplierOld", 0.25f, "The Spin (charged hits, parried melee attackers): melee damage x this every half second.");
             ThrowDamage = Config.Bind("SteelBall", "ThrowDamage", 75f, "Damage of a regular throw.");
             ChargedDamage = Config.Bind("SteelBall", "ChargedThrowDamage", 175f, "Damage of a charged (Golden Spin) throw.");
             SpinTick = Config.Bind("SteelBall", "SpinTickDamage", 50f, "Damage per Spin tick (every half second): charged hits until death, parried attackers for SpinDuration.");
@@ -242,7 +243,7 @@ namespace SulfurBizarre
         /// starts out unbound. Down and Held treat Key.None as never pressed, so those keys do
         /// nothing until set in the config file.
         /// </summary>
-        static Key K(Key k) { return Key.None; }
+        static Key Unbound(Key k) { return Key.None; }
         /// <summary>
         /// Key.None is checked before indexing the keyboard, so an unbound key is never looked up.
         /// A missing keyboard (null) also reads as not pressed.
