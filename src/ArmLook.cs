@@ -155,7 +155,7 @@ namespace SulfurBizarre
             {
                 // 210.67 is the mean of 250,242,140. Glove 99,72,60 gives 77, and pad 91,65,55
                 // gives 70.33.
-                baseLum = 210.66667f;
+                baseLum = (250 + 242 + 140) / 3f;
                 return 0;
             }
             if (r >= 94 && r <= 104 && g >= 66 && g <= 78 && b >= 54 && b <= 70)
@@ -165,7 +165,7 @@ namespace SulfurBizarre
             }
             if (r >= 84 && r < 96 && g >= 58 && g < 70 && b >= 48 && b < 62)
             {
-                baseLum = 70.333336f;
+                baseLum = (91 + 65 + 55) / 3f;
                 return 2;
             }
             // everything near neutral-dark stays
@@ -184,7 +184,7 @@ namespace SulfurBizarre
             // On equal distance, sleeve wins over glove, and glove wins over pad.
             if (s <= gl && s <= p)
             {
-                baseLum = 210.66667f;
+                baseLum = (250 + 242 + 140) / 3f;
                 return 0;
             }
             if (gl <= p)
@@ -192,7 +192,7 @@ namespace SulfurBizarre
                 baseLum = 77;
                 return 1;
             }
-            baseLum = 70.333336f;
+            baseLum = (91 + 65 + 55) / 3f;
             return 2;
         }
 

@@ -260,14 +260,14 @@ internal class ArmPose
         else if (block)
         {
             Vector3 along = (cam.up + cam.forward * 0.25f
-                           + cam.right * sign * SwingRelease).normalized;
-            Vector3 palmFace = (cam.forward + cam.up * SwingRelease).normalized;
+                           + cam.right * sign * 0.15f).normalized;
+            Vector3 palmFace = (cam.forward + cam.up * 0.15f).normalized;
             OrientHand(a, side, along, palmFace);
         }
         else if (Plugin.PalmUpAtRest.Value)
         {
             Vector3 along = (cam.forward + cam.right * sign * 0.3f
-                           - cam.up * SwingRelease).normalized;
+                           - cam.up * 0.15f).normalized;
             OrientHand(a, side, along, cam.up);
         }
 
@@ -580,7 +580,7 @@ internal class ArmPose
                     // palm normal. ThumbAcross is how much of that turn is taken.
                     var thumbTarget = center
                                     + (a.middle.position - a.wrist.position).normalized
-                                    * radius * ChargedSwingRelease
+                                    * radius * 0.4f
                                     + normal * radius * 0.6f;
                     bone.rotation = Quaternion.Slerp(
                         Quaternion.identity,

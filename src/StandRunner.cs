@@ -1203,7 +1203,7 @@ internal class StandRunner : MonoBehaviour
     /// <summary>
     /// The itemAttributes slot that FireGameNail overwrites with the act's damage.
     /// </summary>
-    private static readonly int DamageAttr = 6;
+    private static readonly int DamageAttr = (int)ItemAttributes.Damage;
 
     // Fires one real game round as the nail: the weapon's damage stat is set to
     // the act's, its barrel aimed down the camera, and the shot's end capped at
