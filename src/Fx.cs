@@ -212,8 +212,7 @@ namespace SulfurBizarre
                 for (int i = 0; i < count; i++)
                     samples[i] = System.BitConverter.ToInt16(bytes, at + 8 + i * 2) / 32768f;
                 var clip = AudioClip.Create(name, count / channels, channels, rate, false);
-                typeof(AudioClip).GetMethod("SetData", new[] { typeof(float[]), typeof(int) })
-                                 .Invoke(clip, new object[] { samples, 0 });
+                clip.SetData(samples, 0);
                 return clip;
             }
             catch (System.Exception e)

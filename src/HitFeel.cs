@@ -141,12 +141,12 @@ namespace SulfurBizarre
             // Skipped when the method is not found, since then the reference is null.
             try { releasePlayers?.Invoke(hz, null); } catch { }
             var spawn = spawnRef(hz);
-            Transform w = GameManager.Instance?.effectRoot;
+            Transform effectRoot = GameManager.Instance?.effectRoot;
             if (spawn != null)
             {
                 foreach (var obj in spawn)
                     if (obj != null)
-                        GameObject.Instantiate(obj, hz.transform.position, hz.transform.rotation, w);
+                        GameObject.Instantiate(obj, hz.transform.position, hz.transform.rotation, effectRoot);
             }
             GameObject.Destroy(hz.gameObject);
         }
@@ -162,7 +162,7 @@ namespace SulfurBizarre
         static readonly System.Reflection.MethodInfo releasePlayers =
             AccessTools.Method(typeof(PlayerHazards), "TryRemoveHazardFromPlayers");
 
-        static PerfectRandom.Sulfur.Core.CaliberTypes bigCaliber = PerfectRandom.Sulfur.Core.CaliberTypes.None;
+        static CaliberTypes bigCaliber = CaliberTypes.None;
 
         /// <summary>
         /// Cuts every web a ray passes through, nearest first. Triggers and units

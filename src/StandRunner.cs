@@ -52,8 +52,8 @@ internal class StandRunner : MonoBehaviour
     /// Both input actions are private fields of EquipmentManager, read by name; a renamed field
     /// fails when this class is first loaded.
     /// </summary>
-    private static readonly AccessTools.FieldRef<EquipmentManager, UnityEngine.InputSystem.InputAction> fireRef = AccessTools.FieldRefAccess<EquipmentManager, UnityEngine.InputSystem.InputAction>("fireAction");
-    private static readonly AccessTools.FieldRef<EquipmentManager, UnityEngine.InputSystem.InputAction> altRef = AccessTools.FieldRefAccess<EquipmentManager, UnityEngine.InputSystem.InputAction>("altFireAction");
+    private static readonly AccessTools.FieldRef<EquipmentManager, InputAction> fireRef = AccessTools.FieldRefAccess<EquipmentManager, InputAction>("fireAction");
+    private static readonly AccessTools.FieldRef<EquipmentManager, InputAction> altRef = AccessTools.FieldRefAccess<EquipmentManager, InputAction>("altFireAction");
     private int punchSide;
     private void Awake() { Instance = this; }
 

@@ -65,11 +65,11 @@ namespace SulfurBizarre
         internal static ConfigEntry<string> TestEnemy;
         internal static ConfigEntry<float> TestSpawnDistance;
         internal static ConfigEntry<float> TuskAimDistance, TuskThumbBend, TuskThumbCurl, TuskHandTilt, NailFaceYou, NailWobble;
-        internal static ConfigEntry<string> MirrorLeftArm;
         /// <summary>
         /// MirrorLeftArm is read as a comma separated list of stand names and, per its description,
         /// only takes effect after a restart. A live reload changes the stored string only.
         /// </summary>
+        internal static ConfigEntry<string> MirrorLeftArm;
         internal static ConfigEntry<float> TuskHandSide, TuskHandDown, TuskHandForward, NailDiscSize;
         internal static ConfigEntry<float> StandHandSide, StandHandDown, StandHandForward;
         /// <summary>
